@@ -183,6 +183,18 @@ namespace LogicModule.ObjectModel.TypeSystem
     {
         private T value;
 
+        protected ValueObject(string name)
+        {
+            Name = name;
+        }
+
+        /// <summary>A default counts as a value but not as set.</summary>
+        protected ValueObject(string name, T defaultValue) : this(name)
+        {
+            value = defaultValue;
+            HasValue = true;
+        }
+
         public T Value
         {
             get { return value; }
@@ -200,13 +212,6 @@ namespace LogicModule.ObjectModel.TypeSystem
             get { return value; }
         }
 
-        /// <summary>A default counts as a value but not as set.</summary>
-        protected void SetDefault(T defaultValue)
-        {
-            value = defaultValue;
-            HasValue = true;
-        }
-
         protected virtual void Check(T newValue)
         {
         }
@@ -214,38 +219,30 @@ namespace LogicModule.ObjectModel.TypeSystem
 
     public class StringValueObject : ValueObject<string>
     {
-        public StringValueObject(string name, string defaultValue)
+        public StringValueObject(string name, string defaultValue) : base(name, defaultValue)
         {
-            Name = name;
-            SetDefault(defaultValue);
         }
     }
 
     public class BoolValueObject : ValueObject<bool>
     {
-        public BoolValueObject(string name, bool defaultValue)
+        public BoolValueObject(string name, bool defaultValue) : base(name, defaultValue)
         {
-            Name = name;
-            SetDefault(defaultValue);
         }
     }
 
     public class DoubleValueObject : ValueObject<double>
     {
-        public DoubleValueObject(string name, double defaultValue, string unit)
+        public DoubleValueObject(string name, double defaultValue, string unit) : base(name, defaultValue)
         {
-            Name = name;
             Unit = unit;
-            SetDefault(defaultValue);
         }
     }
 
     public class IntValueObject : ValueObject<int>
     {
-        public IntValueObject(string name, int defaultValue)
+        public IntValueObject(string name, int defaultValue) : base(name, defaultValue)
         {
-            Name = name;
-            SetDefault(defaultValue);
         }
 
         public int? MinValue { get; set; }
@@ -262,9 +259,8 @@ namespace LogicModule.ObjectModel.TypeSystem
     {
         private readonly string[] allowedValues;
 
-        public EnumValueObject(string name, string[] allowedValues)
+        public EnumValueObject(string name, string[] allowedValues) : base(name)
         {
-            Name = name;
             this.allowedValues = allowedValues;
         }
 
