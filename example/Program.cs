@@ -14,6 +14,9 @@ NodeContext context = new NodeContext("node-persistence.txt");
 Node node = new Node(context);
 // The engine's configuration for this stand-in: the device is on this machine unless told otherwise.
 node.IPAdresse.Value = "127.0.0.1";
+ValueObject[] outputs = typeof(Node).GetProperties()
+    .Where(p => p.GetCustomAttribute<OutputAttribute>() != null)
+    .Select(p => (ValueObject)p.GetValue(node)).ToArray();
 foreach (string arg in args) Apply(arg);
 Run();
 string line;
@@ -46,9 +49,6 @@ bool Apply(string assignment)
 
 void Run()
 {
-    ValueObject[] outputs = typeof(Node).GetProperties()
-        .Where(p => p.GetCustomAttribute<OutputAttribute>() != null)
-        .Select(p => (ValueObject)p.GetValue(node)).ToArray();
     foreach (ValueObject value in context.Execute(node).Where(outputs.Contains))
         Console.WriteLine(value.Name + " = " + Convert.ToString(value.BoxedValue, CultureInfo.InvariantCulture) +
             (string.IsNullOrEmpty(value.Unit) ? "" : " " + value.Unit));
