@@ -3,7 +3,8 @@
 // map. Map format: "unit N" starts the registers of unit ID N; then each line is a standard
 // (1-based) register address followed by 16-bit words (decimal, negative decimal or 0x-hex) or
 // float32 values written with a decimal point (two registers, high word first), laid out one after
-// the other; "#" starts a comment. Unlisted registers of a known unit read 0; an unknown unit ID
+// the other, or "fail" for a register whose read gets exception 04 (server device failure); "#"
+// starts a comment. Unlisted registers of a known unit read 0; an unknown unit ID
 // or another function code gets a Modbus exception reply.
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ namespace InverterSimulator
     public sealed class ModbusSimulator : IDisposable
     {
         private readonly Dictionary<byte, Dictionary<int, ushort>> units;
+        private readonly HashSet<(byte, int)> failing = new HashSet<(byte, int)>();
         private TcpListener listener;
 
         public ModbusSimulator(string mapText)
@@ -113,6 +115,7 @@ namespace InverterSimulator
             reply[1] = (byte)(2 * count);
             for (int i = 0; i < count; i++)
             {
+                if (failing.Contains((unitId, start + 1 + i))) return new byte[] { 0x83, 0x04 };
                 ushort word;
                 registers.TryGetValue(start + 1 + i, out word);   // 0-based request, 1-based map
                 reply[2 + 2 * i] = (byte)(word >> 8);
@@ -121,10 +124,11 @@ namespace InverterSimulator
             return reply;
         }
 
-        private static Dictionary<byte, Dictionary<int, ushort>> Parse(string text)
+        private Dictionary<byte, Dictionary<int, ushort>> Parse(string text)
         {
             Dictionary<byte, Dictionary<int, ushort>> map = new Dictionary<byte, Dictionary<int, ushort>>();
             Dictionary<int, ushort> unit = null;
+            byte unitId = 0;
             string[] lines = text.Split('\n');
             for (int n = 0; n < lines.Length; n++)
             {
@@ -136,7 +140,8 @@ namespace InverterSimulator
                     {
                         if (tokens.Length != 2) throw new FormatException("expected 'unit N'");
                         unit = new Dictionary<int, ushort>();
-                        map[byte.Parse(tokens[1], CultureInfo.InvariantCulture)] = unit;
+                        unitId = byte.Parse(tokens[1], CultureInfo.InvariantCulture);
+                        map[unitId] = unit;
                         continue;
                     }
                     if (unit == null) throw new FormatException("registers before the first 'unit' line");
@@ -144,6 +149,11 @@ namespace InverterSimulator
                     for (int i = 1; i < tokens.Length; i++)
                     {
                         string t = tokens[i];
+                        if (t == "fail")
+                        {
+                            failing.Add((unitId, address++));
+                            continue;
+                        }
                         if (t.Contains('.'))
                         {
                             uint bits = BitConverter.SingleToUInt32Bits(float.Parse(t, CultureInfo.InvariantCulture));

@@ -208,6 +208,7 @@ namespace FroniusInverter.Tests
 
         [Theory]
         [InlineData("unit 1\n", "Keine SunSpec-Kennung gefunden. Modbus TCP aktiv?")]
+        [InlineData("unit 1\n40001 0x5375 0x6E53 113 60\n40065 fail\n", "Keine SunSpec-Kennung gefunden. Modbus TCP aktiv?")]
         [InlineData("unit 1\n40001 0x5375 0x6E53 103 50\n40055 0xFFFF\n", "SunSpec-Typ ist int+SF (Modell 103). Unter Kommunikation - Modbus auf float umstellen.")]
         [InlineData("unit 1\n40001 0x5375 0x6E53 1 65\n40070 0xFFFF\n", "Kein Wechselrichter-Modell gefunden.")]
         public void InverterWithoutFloatModelReportsWhyAndIsScannedAgainNextTime(string map, string message)

@@ -1103,7 +1103,7 @@ namespace evrelia.Logic.FroniusInverter
 
         /// <summary>
         /// This walks the SunSpec chain from the marker and returns model ID → standard address of
-        /// its ID register. Any read error returns what was found so far.
+        /// its ID register. Any read error returns an empty map, so no partial map is cached.
         /// </summary>
         private static Dictionary<int, int> ScanneModelle(ModbusClient client)
         {
@@ -1134,7 +1134,7 @@ namespace evrelia.Logic.FroniusInverter
                     if (pos > 49990) break;
                 }
             }
-            catch { }
+            catch { modelle.Clear(); }
             return modelle;
         }
 
