@@ -776,10 +776,10 @@ namespace evrelia.Logic.FroniusInverter
                 // at their previous values instead of zeroing them.
                 if (IstGueltig(p, 100000000f))
                 {
-                    Meter_Leistung_W.Value = Math.Round((double)p, 0);
+                    Meter_Leistung_W.Value = Math.Round(p, 0);
                     // + = Bezug, - = Einspeisung
-                    Netz_Bezug_W.Value       = p > 0f ?  Math.Round((double)p, 0) : 0.0;
-                    Netz_Einspeisung_W.Value = p < 0f ? Math.Round((double)(-p), 0) : 0.0;
+                    Netz_Bezug_W.Value       = p > 0f ?  Math.Round(p, 0) : 0.0;
+                    Netz_Einspeisung_W.Value = p < 0f ? Math.Round(-p, 0) : 0.0;
                 }
                 Meter_Leistung_L1_W.Value = SafeRound(ToFloat(r, M_WPHA), 0);
                 Meter_Leistung_L2_W.Value = SafeRound(ToFloat(r, M_WPHB), 0);
@@ -790,8 +790,8 @@ namespace evrelia.Logic.FroniusInverter
                 float eOut = ToFloat(r, M_WHIMP);
                 // NaN or negative counter readings keep the last value, so an energy total never
                 // drops to a bogus value.
-                if (!float.IsNaN(eIn)  && eIn  >= 0) Netz_Energie_Einsp_Wh.Value = Math.Round((double)eIn, 0);
-                if (!float.IsNaN(eOut) && eOut >= 0) Netz_Energie_Bezug_Wh.Value = Math.Round((double)eOut, 0);
+                if (!float.IsNaN(eIn)  && eIn  >= 0) Netz_Energie_Einsp_Wh.Value = Math.Round(eIn, 0);
+                if (!float.IsNaN(eOut) && eOut >= 0) Netz_Energie_Bezug_Wh.Value = Math.Round(eOut, 0);
             }
             catch (Exception ex)
             {
@@ -948,10 +948,10 @@ namespace evrelia.Logic.FroniusInverter
 
             float temp = ToFloat(r, OFF_TMP);
             // Readings outside -50..200 °C or NaN are shown as 0, not clamped.
-            WR_Temperatur_C.Value = (!float.IsNaN(temp) && temp > -50 && temp < 200) ? Math.Round((double)temp, 1) : 0.0;
+            WR_Temperatur_C.Value = (!float.IsNaN(temp) && temp > -50 && temp < 200) ? Math.Round(temp, 1) : 0.0;
             // The status is a plain uint16. The mask keeps only the low 16 bits of the returned
             // int.
-            WR_Status.Value       = (int)((uint)r[OFF_ST] & 0xFFFF);
+            WR_Status.Value       = r[OFF_ST] & 0xFFFF;
         }
 
 
@@ -966,7 +966,7 @@ namespace evrelia.Logic.FroniusInverter
             int scaleA = ToInt16(conf, MPPT_DCA_SF);
             int scaleV = ToInt16(conf, MPPT_DCV_SF);
             int scaleW = ToInt16(conf, MPPT_DCW_SF);
-            int n = (int)((uint)conf[MPPT_N] & 0xFFFF);
+            int n = conf[MPPT_N] & 0xFFFF;
             // A count outside 1..16 is treated as 0, which skips all entry reads and leaves the DC
             // outputs reset.
             if (n < 1 || n > 16) n = 0;
@@ -991,9 +991,9 @@ namespace evrelia.Logic.FroniusInverter
                     // scale factors.
                     int[] mod = client.ReadHoldingRegisters(off - 1, MPPT_MOD_SZ);
                     ids.Add(RegisterZuText(mod, MOD_IDSTR, 8));
-                    volt.Add(ApplySF((int)((uint)mod[MOD_DCV] & 0xFFFF), scaleV));
-                    amp.Add(ApplySF((int)((uint)mod[MOD_DCA] & 0xFFFF), scaleA));
-                    watt.Add(ApplySF((int)((uint)mod[MOD_DCW] & 0xFFFF), scaleW));
+                    volt.Add(ApplySF(mod[MOD_DCV] & 0xFFFF, scaleV));
+                    amp.Add(ApplySF(mod[MOD_DCA] & 0xFFFF, scaleA));
+                    watt.Add(ApplySF(mod[MOD_DCW] & 0xFFFF, scaleW));
                 }
                 catch { ids.Add("?"); volt.Add(0); amp.Add(0); watt.Add(0); }
             }
@@ -1069,7 +1069,7 @@ namespace evrelia.Logic.FroniusInverter
                 // 22 is its scale factor.
                 int[] st = client.ReadHoldingRegisters(idReg - 1, 23);
                 // Register ab Start+8 = Ladezustand (ChaState)
-                int chaSt = (int)((uint)st[ST_CHASTATE] & 0xFFFF);
+                int chaSt = st[ST_CHASTATE] & 0xFFFF;
                 int sf = ToInt16(st, ST_CHASTATE_SF);
                 // 0xFFFF is taken as "not implemented" and skipped. An SOC outside 0..100 % after
                 // scaling also keeps the last value.
@@ -1077,7 +1077,7 @@ namespace evrelia.Logic.FroniusInverter
                     double soc = ApplySF(chaSt, sf);
                     if (soc >= 0 && soc <= 100) Batt_SOC_Prozent.Value = Math.Round(soc, 1);
                 }
-                int chaState = (int)((uint)st[ST_CHAST] & 0xFFFF);
+                int chaState = st[ST_CHAST] & 0xFFFF;
                 // Only ChaSt values 1..7 are accepted. Others leave the previous status.
                 if (chaState >= 1 && chaState <= 7) Batt_Status.Value = chaState;
                 // Returns true once the block was read, even if neither field was accepted.
@@ -1092,11 +1092,11 @@ namespace evrelia.Logic.FroniusInverter
             {
                 // Block-Startregister (=idReg) +44 -> Isolationswiderstand, SF im nächsten Register
                 int[] ins = client.ReadHoldingRegisters(idReg + STA_RIS - 1, 2);
-                int iso = (int)((uint)ins[0] & 0xFFFF);
+                int iso = ins[0] & 0xFFFF;
                 int sf  = ToInt16(ins, 1);
                 // The scaled value is in ohms and divided by 1e6 for MΩ. For example, 1500 with
                 // scale factor 3 gives 1.5 MΩ. 0 and 0xFFFF are skipped.
-                if (iso != 0xFFFF && iso > 0) WR_Isolation_MOhm.Value = SafeRound((ApplySF(iso, sf)) / 1000000.0, 2);
+                if (iso != 0xFFFF && iso > 0) WR_Isolation_MOhm.Value = SafeRound(ApplySF(iso, sf) / 1000000.0, 2);
             }
             catch { }
         }
@@ -1111,7 +1111,7 @@ namespace evrelia.Logic.FroniusInverter
             try
             {
                 int[] head = client.ReadHoldingRegisters(40000, 2);
-                uint marker = ((uint)((uint)head[0] & 0xFFFF) << 16) | ((uint)head[1] & 0xFFFF);
+                uint marker = (((uint)head[0] & 0xFFFF) << 16) | ((uint)head[1] & 0xFFFF);
                 if (marker != SUNS_MARKER) return modelle;
 
                 // 40003 is the standard address of the first block ID. The read subtracts 1 for
@@ -1120,8 +1120,8 @@ namespace evrelia.Logic.FroniusInverter
                 for (int i = 0; i < 30; i++)
                 {
                     int[] blk = client.ReadHoldingRegisters(pos - 1, 2);
-                    int id = (int)((uint)blk[0] & 0xFFFF);
-                    int len = (int)((uint)blk[1] & 0xFFFF);
+                    int id = blk[0] & 0xFFFF;
+                    int len = blk[1] & 0xFFFF;
                     // An ID of 0xFFFF (end marker) or 0 stops the walk.
                     if (id == 0xFFFF || id == 0) break;
                     // If a model ID repeats, the first address is kept.
@@ -1253,7 +1253,7 @@ namespace evrelia.Logic.FroniusInverter
             // NaN or infinite values become 0, so a garbled register pair shows as 0 instead of
             // propagating NaN.
             if (float.IsNaN(wert) || float.IsInfinity(wert)) return 0;
-            return Math.Round((double)wert, nachkommastellen);
+            return Math.Round(wert, nachkommastellen);
         }
 
         private static double SafeRound(double wert, int nachkommastellen)
@@ -1271,7 +1271,7 @@ namespace evrelia.Logic.FroniusInverter
 
         private static int ToInt16(int[] regs, int offset)
         {
-            int val = (int)((uint)regs[offset] & 0xFFFF);
+            int val = regs[offset] & 0xFFFF;
             // The register is reinterpreted as signed 16-bit. For example, 0xFFFE becomes -2.
             if (val > 32767) val -= 65536;
             return val;
@@ -1301,7 +1301,7 @@ namespace evrelia.Logic.FroniusInverter
             // throwing.
             for (int i = offset; i < offset + anzahl && i < regs.Length; i++)
             {
-                int w = (int)((uint)regs[i] & 0xFFFF);
+                int w = regs[i] & 0xFFFF;
                 // The high byte is the first character of each register.
                 char hi = (char)((w >> 8) & 0xFF);
                 char lo = (char)(w & 0xFF);
