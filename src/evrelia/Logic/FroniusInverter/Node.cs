@@ -1069,17 +1069,17 @@ namespace evrelia.Logic.FroniusInverter
                 // 22 is its scale factor.
                 int[] st = client.ReadHoldingRegisters(idReg - 1, 23);
                 // Register ab Start+8 = Ladezustand (ChaState)
-                int chaSt = st[ST_CHASTATE] & 0xFFFF;
+                int chaState = st[ST_CHASTATE] & 0xFFFF;
                 int sf = ToInt16(st, ST_CHASTATE_SF);
                 // 0xFFFF is taken as "not implemented" and skipped. An SOC outside 0..100 % after
                 // scaling also keeps the last value.
-                if (chaSt != 0xFFFF) {
-                    double soc = ApplySF(chaSt, sf);
+                if (chaState != 0xFFFF) {
+                    double soc = ApplySF(chaState, sf);
                     if (soc >= 0 && soc <= 100) Batt_SOC_Prozent.Value = Math.Round(soc, 1);
                 }
-                int chaState = st[ST_CHAST] & 0xFFFF;
+                int chaSt = st[ST_CHAST] & 0xFFFF;
                 // Only ChaSt values 1..7 are accepted. Others leave the previous status.
-                if (chaState >= 1 && chaState <= 7) Batt_Status.Value = chaState;
+                if (chaSt >= 1 && chaSt <= 7) Batt_Status.Value = chaSt;
                 // Returns true once the block was read, even if neither field was accepted.
                 return true;
             }
@@ -1280,14 +1280,13 @@ namespace evrelia.Logic.FroniusInverter
         // float32 aus zwei Registern: erstes Register = hoeherwertiges Wort
         private static float ToFloat(int[] regs, int offset)
         {
-            // Despite the names, regs[offset] lands in the upper bytes of the little-endian array,
-            // so the first register is the high word.
-            int lo = regs[offset];
-            int hi = regs[offset + 1];
+            // regs[offset] lands in the upper bytes of the little-endian array.
+            int hi = regs[offset];
+            int lo = regs[offset + 1];
             byte[] b =
             {
-                (byte)(hi & 0xFF), (byte)((hi >> 8) & 0xFF),
-                (byte)(lo & 0xFF), (byte)((lo >> 8) & 0xFF)
+                (byte)(lo & 0xFF), (byte)((lo >> 8) & 0xFF),
+                (byte)(hi & 0xFF), (byte)((hi >> 8) & 0xFF)
             };
             // For example, registers {0x4348, 0x0000} form 0x43480000, which is 200.0f.
             return BitConverter.ToSingle(b, 0);
