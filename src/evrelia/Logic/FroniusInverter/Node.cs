@@ -962,7 +962,7 @@ namespace evrelia.Logic.FroniusInverter
         {
             // The header is read from the ID register on (0-based idReg-1). Ten registers cover
             // indexes 0..9, including N at 8.
-            int[] conf = client.ReadHoldingRegisters(idReg - 1, 10);
+            int[] conf = client.ReadHoldingRegisters(idReg - 1, MPPT_MOD_1);
             int scaleA = ToInt16(conf, MPPT_DCA_SF);
             int scaleV = ToInt16(conf, MPPT_DCV_SF);
             int scaleW = ToInt16(conf, MPPT_DCW_SF);
